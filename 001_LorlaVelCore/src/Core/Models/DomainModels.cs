@@ -1,0 +1,7 @@
+namespace LorlaVel.Core.Models;
+
+public enum UsageSignal
+{
+    ExternalCopy = 1,
+    Retrieval
+}
