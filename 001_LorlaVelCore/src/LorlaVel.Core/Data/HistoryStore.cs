@@ -47,6 +47,7 @@ RETURNING id,is_favorite;
 """;c.Parameters.AddWithValue("$kind",capture.Kind);c.Parameters.AddWithValue("$text",(object?)capture.Text??DBNull.Value);c.Parameters.AddWithValue("$image",(object?)image??DBNull.Value);c.Parameters.AddWithValue("$hash",hash);c.Parameters.AddWithValue("$now",now);c.Parameters.AddWithValue("$source",(object?)capture.Source??DBNull.Value);c.Parameters.AddWithValue("$executable",(object?)capture.SourceExecutable??DBNull.Value);
         using var reader=c.ExecuteReader();reader.Read();var id=reader.GetInt64(0);
                 result=new HistoryItem(id,capture.Kind,capture.Text,image==null?null:Path.Combine(imagesDirectory,image),reader.GetBoolean(1),now,[],capture.Source,null,null,false,capture.SourceExecutable,null,null,Convert.ToHexString(hash));
+                reader.Close();
                 RecordUse(db,tx,result.Id,now,UsageSignal.ExternalCopy);
         tx.Commit();
         }
