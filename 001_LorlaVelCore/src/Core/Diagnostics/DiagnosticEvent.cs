@@ -27,5 +27,6 @@ public enum DiagnosticEvent
     FeedbackSlide,
     FeedbackStack,
     FeedbackHanger,
-    FeedbackStatic
+    FeedbackStatic,
+    OperationFailed
 }

@@ -3,7 +3,7 @@ namespace LorlaVel.Core.Models;
 /// <summary>A snapshot of a captured clipboard item.</summary>
 /// <param name="Source">Friendly where-from label.</param>
 /// <param name="SourceExecutable">Executable that owned the clipboard.</param>
-public sealed record CapturedItem(string Kind, string? Text, byte[]? Png, string? Source = null, string? SourceExecutable = null)
+public sealed record CapturedItem(string Kind, string? Text = null, byte[]? Png = null, string? Source = null, string? SourceExecutable = null)
 {
     public const string TextKind = "text";
     public const string ImageKind = "image";

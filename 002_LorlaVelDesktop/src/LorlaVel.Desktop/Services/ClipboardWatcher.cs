@@ -7,7 +7,9 @@ using Wpf = System.Windows.Application;
 
 namespace LorlaVel.Desktop.Services;
 
-internal readonly record struct ClipboardCaptureResult(ClipboardCaptureStatus Status, CapturedItem? Item = null, int? ErrorCode = null);
+internal enum ClipboardCaptureStatus { Captured, Skipped, Busy, SourceUnavailable, ContentRejected, ReadFailed, ListenerStopped }
+
+internal readonly record struct ClipboardCaptureResult(ClipboardCaptureStatus Status, CapturedItem? Item = null, int? HResult = null);
 
 internal sealed class ClipboardOutput(ClipboardWatcher watcher)
 {

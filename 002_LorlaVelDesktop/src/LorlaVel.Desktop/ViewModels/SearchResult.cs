@@ -6,7 +6,7 @@ using LorlaVel.Core.Security;
 namespace LorlaVel.Desktop.ViewModels;
 
 /// <summary>Each result either has a history item or a private vault item.</summary>
-internal sealed record SearchResult(HistoryItem? History, VaultItem? Private)
+internal sealed record SearchResult(HistoryItem? History, VaultItem? Private = null)
 {
     public const string MetadataSeparator = " • ";
 

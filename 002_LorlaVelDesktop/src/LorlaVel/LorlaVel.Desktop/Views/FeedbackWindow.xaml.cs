@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using LorlaVel.Core.Diagnostics;
 using LorlaVel.Core.Settings;
 using LorlaVel.Desktop.Localization;
-using LorlaVel.Desktop.Satellites;
 using LorlaVel.Desktop.ViewModels;
 using WinForms = System.Windows.Forms;
 
@@ -64,16 +63,16 @@ public partial class FeedbackWindow : Window
         AppSettings settings, long itemId = 0, bool preview = false, bool copied = false,
         Window? anchor = null, System.Drawing.Point? copyPosition = null)
     {
-        if (preview) observe?.Invoke(DiagnosticEvent.PreviewStarted);
+        if (preview) observe?.Invoke(DiagnosticEvent.FeedbackPreviewRequested);
         if (!preview && !settings.FeedbackEnabled)
         {
-            ObserveDecision(DiagnosticEvent.FeedbackSkippedDisabled);
+            ObserveDecision(DiagnosticEvent.FeedbackDisabled);
             Hide();
             return;
         }
         if (!preview && suppressNotification())
         {
-            ObserveDecision(DiagnosticEvent.FeedbackSkippedFullscreen);
+            ObserveDecision(DiagnosticEvent.FeedbackSuppressedByFullscreen);
             Hide();
             return;
         }
@@ -283,15 +282,15 @@ public partial class FeedbackWindow : Window
 
     internal static DiagnosticEvent ResolveDecision(AppSettings settings, bool systemAnimations)
     {
-        if (settings.ReduceMotion) return DiagnosticEvent.ReduceMotionApplied;
-        if (!systemAnimations) return DiagnosticEvent.SystemAnimationsDisabled;
+        if (settings.ReduceMotion) return DiagnosticEvent.FeedbackReducedByPreference;
+        if (!systemAnimations) return DiagnosticEvent.FeedbackReducedByWindows;
         return settings.FeedbackStyle switch
         {
-            "micro" => DiagnosticEvent.MicroSelected,
-            "slide" => DiagnosticEvent.SlideSelected,
-            "stack" => DiagnosticEvent.StackSelected,
-            "hanger" => DiagnosticEvent.HangerSelected,
-            "none" => DiagnosticEvent.NoneSelected,
+            "micro" => DiagnosticEvent.FeedbackMicro,
+            "slide" => DiagnosticEvent.FeedbackSlide,
+            "stack" => DiagnosticEvent.FeedbackStack,
+            "hanger" => DiagnosticEvent.FeedbackHanger,
+            "none" => DiagnosticEvent.FeedbackStatic,
             _ => throw new ArgumentOutOfRangeException(nameof(settings))
         };
     }

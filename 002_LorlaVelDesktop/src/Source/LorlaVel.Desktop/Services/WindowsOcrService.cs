@@ -8,6 +8,8 @@ using Windows.Storage.Streams;
 
 namespace LorlaVel.Desktop.Services;
 
+internal enum OcrOutcome { Recognized, NoText, LanguageUnavailable, Unavailable }
+
 internal sealed record OcrTextResult(
     OcrOutcome Outcome,
     string Text = "");

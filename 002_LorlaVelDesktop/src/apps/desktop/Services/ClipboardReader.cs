@@ -91,7 +91,7 @@ internal static class ClipboardReader
             return image is null
                 ? new(ClipboardCaptureStatus.Skipped)
                 : new(ClipboardCaptureStatus.Captured, new("image", Png: EncodeBitmap(image, bitmapHasAlpha),
-                    SourceApplication: source, SourceExecutable: sourceExecutable));
+                    Source: source, SourceExecutable: sourceExecutable));
         }
 
         if (result.Item?.Png is { } chromiumPng)
@@ -127,7 +127,7 @@ internal static class ClipboardReader
         {
             var bytes = ReadBytes(PngFormat, 10 * 1024 * 1024);
             return new(ClipboardCaptureStatus.Captured, new("image", Png: bytes,
-                SourceApplication: source, SourceExecutable: sourceExecutable));
+                Source: source, SourceExecutable: sourceExecutable));
         }
 
         if (hasUnicode)
@@ -138,7 +138,7 @@ internal static class ClipboardReader
                 text = text[..terminator];
             return string.IsNullOrWhiteSpace(text)
                 ? new(ClipboardCaptureStatus.Skipped)
-                : new(ClipboardCaptureStatus.Captured, new("text", text, SourceApplication: source,
+                : new(ClipboardCaptureStatus.Captured, new("text", text, Source: source,
                     SourceExecutable: sourceExecutable));
         }
 

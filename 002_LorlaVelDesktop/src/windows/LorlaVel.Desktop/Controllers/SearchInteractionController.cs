@@ -64,18 +64,18 @@ internal sealed class SearchInteractionController
             case SearchAction.Paste when search.Selected is { } item:
                 await TakeAsync(item, true, window);
                 break;
-            case SearchAction.ExcludeSource when search.Selected is { Source: { Length: > 0 } source }:
+            case SearchAction.ExcludeSource when search.Selected?.History?.SourceExecutable is { Length: > 0 } source:
                 if (excludeSource is not null) await excludeSource(source);
                 break;
             case SearchAction.Rename when search.Selected?.History is { } named:
                 await Prompt.ShowAsync(
-                    UiText.Get("RenameTitle"), UiText.Get("RenameBody"), named.Name, window,
+                    UiText.Get("RenameTitle"), UiText.Get("RenameBody"), named.CustomName, window,
                     name => history.RenameAsync(named.Id, name));
                 break;
             case SearchAction.Delete when search.Selected is { } item:
                 await DeleteAsync(item, window);
                 break;
-            case SearchAction.Details when search.Selected is { } item:
+            case SearchAction.Details when search.Selected is { History: not null } item:
                 ShowDetails(item, window);
                 break;
         }

@@ -79,7 +79,7 @@ internal sealed class DesktopSession
         dispatcher.BeginInvoke(() =>
         {
             if (stopping || anchor is not { } captured || sequence != WindowsInterop.GetClipboardSequenceNumber() || captured.Source != WindowsInterop.GetForegroundWindow()) return;
-            feedbackWindow.Present(settings.Current, 0, false, true, anchorWindow: null, captured.Position);
+            feedbackWindow.Present(settings.Current, 0, false, true, anchor: null, captured.Position);
         });
     }
 
@@ -211,7 +211,7 @@ internal sealed class DesktopSession
             ClipboardCaptureStatus.ListenerStopped => (DiagnosticEvent.ClipboardListenerStopped, "ClipboardListenerStopped"),
             _ => (DiagnosticEvent.ClipboardReadFailed, "ClipboardReadFailed"),
         };
-        log.Write(eventType, failure.ErrorCode);
+        log.Write(eventType, failure.HResult);
         if (failure.Status != ClipboardCaptureStatus.ListenerStopped && DateTimeOffset.UtcNow - lastCaptureWarning < TimeSpan.FromSeconds(10)) return;
         lastCaptureWarning = DateTimeOffset.UtcNow;
         tray.Notify(UiText.Get(key));
@@ -219,7 +219,7 @@ internal sealed class DesktopSession
 
     private void OnSettingsChanged(AppSettings previous, AppSettings current)
     {
-        log.Write(DiagnosticEvent.SettingsChanged);
+        log.Write(DiagnosticEvent.SettingsSaved);
         search.RefreshSettings();
         if (previous.ClearPrivateClipboard != current.ClearPrivateClipboard) privateClipboard.UpdateAutomaticClear(current.ClearPrivateClipboard);
         if (previous.Language != current.Language)
