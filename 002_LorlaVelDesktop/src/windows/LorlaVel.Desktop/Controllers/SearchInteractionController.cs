@@ -71,6 +71,17 @@ internal sealed class SearchInteractionController
                 await Prompt.ShowAsync(
                     UiText.Get("RenameTitle"), UiText.Get("RenameBody"), named.CustomName, window,
                     name => history.RenameAsync(named.Id, name));
+                await search.RefreshAsync();
+                break;
+            case SearchAction.Rename when search.Selected?.Private is { } entry:
+                await vaultController.EditAsync(entry);
+                break;
+            case SearchAction.MovePrivate when search.CanMovePrivate && search.Selected is { } item:
+                await vaultController.MoveAsync(item);
+                break;
+            case SearchAction.Vault:
+                if (vault.IsUnlocked) vaultController.Lock();
+                else await vaultController.EnsureUnlockedAsync();
                 break;
             case SearchAction.Delete when search.Selected is { } item:
                 await DeleteAsync(item, window);
