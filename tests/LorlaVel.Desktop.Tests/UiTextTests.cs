@@ -8,7 +8,15 @@ public sealed class UiTextTests
     [Fact]
     public void TheChosenLanguageSelectsItsStrings()
     {
-        UiText.SetLanguage("en");
+        try
+        {
+            UiText.SetLanguage("de");
+            Assert.Equal("Kopiert", UiText.Get("Copied"));
+        }
+        finally
+        {
+            UiText.SetLanguage("en");
+        }
         Assert.Equal("Copied", UiText.Get("Copied"));
     }
 }
