@@ -41,6 +41,7 @@ public partial class SearchWindow : Window
             UpdatePreviewImage();
         };
         Deactivated += (_, _) => Dispatcher.BeginInvoke(HideUnlessOwnDialog);
+        Closed += (_, _) => Model.PropertyChanged -= OnModelChanged;
     }
 
     private SearchViewModel Model => (SearchViewModel)DataContext;
