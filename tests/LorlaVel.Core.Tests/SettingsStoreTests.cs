@@ -10,8 +10,13 @@ public sealed class SettingsStoreTests : IDisposable
     public void Dispose() => folder.Dispose();
 
     [Fact]
-    public void AMissingFileGivesTheDefaults() =>
-        Assert.Equal(new AppSettings().ExcludedApplications, new SettingsStore(File).Load().ExcludedApplications);
+    public void AMissingFileGivesTheDefaults()
+    {
+        var loaded = new SettingsStore(File).Load();
+
+        Assert.Equal((LanguageCodes.System, AppSettings.DefaultHotkeyKey, false), (loaded.Language, loaded.HotkeyKey, loaded.PrivacyAccepted));
+        Assert.Empty(loaded.ExcludedApplications);
+    }
 
     [Fact]
     public void SavedSettingsLoadBack()
