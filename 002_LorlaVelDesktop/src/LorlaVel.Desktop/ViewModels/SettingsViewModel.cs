@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
@@ -217,7 +218,7 @@ internal sealed partial class SettingsViewModel : ObservableObject
         {
             HasSaveError = true;
             failedFields.Add(property);
-            Status = ex is IOException && property == nameof(Hotkey)
+            Status = ex is Win32Exception && property == nameof(Hotkey)
                 ? UiText.Get("HotkeyUnavailable")
                 : UiText.Get("SaveError");
             if (revisions.GetValueOrDefault(property) == revision)

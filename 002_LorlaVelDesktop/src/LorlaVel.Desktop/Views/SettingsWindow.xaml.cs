@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using LorlaVel.Desktop.ViewModels;
 
@@ -16,7 +17,12 @@ public partial class SettingsWindow : Window
     {
         InitializeComponent();
         Activated += (_, _) => Model.RefreshMotionNotice();
-        Deactivated += (_, _) => StopRecordingHotkey();
+        Deactivated += (_, _) =>
+        {
+            StopRecordingHotkey();
+            PushExclusions();
+        };
+        HotkeyField.LostKeyboardFocus += (_, _) => StopRecordingHotkey();
         DataContextChanged += (_, e) =>
         {
             if (e.OldValue is SettingsViewModel old) old.FrequentEffectSaved -= PlayEffect;
@@ -33,13 +39,19 @@ public partial class SettingsWindow : Window
     {
         base.OnClosing(e);
         if (AllowClose) return;
-        e.Cancel = true;
         StopRecordingHotkey();
+        PushExclusions();
+        // Closing goes through at once when nothing is left to save; Close() runs only after a real wait.
+        if (Model.PendingSave.IsCompleted && !Model.HasSaveError) return;
+        e.Cancel = true;
         await Model.WaitForPendingSavesAsync();
         if (Model.HasSaveError) return;
         AllowClose = true;
         Close();
     }
+
+    // The exclusions box updates on LostFocus, which closing or deactivating doesn't raise.
+    private void PushExclusions() => ExclusionsBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
 
     private void OnAction(object sender, RoutedEventArgs e) =>
         ActionRequested?.Invoke(Enum.Parse<SettingsAction>((string)((FrameworkElement)sender).Tag));
