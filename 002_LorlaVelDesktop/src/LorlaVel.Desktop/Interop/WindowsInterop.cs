@@ -7,6 +7,7 @@ namespace LorlaVel.Desktop.Interop;
 internal static class WindowsInterop
 {
     internal const uint DefaultToNearest = 2;
+    internal const uint GetWindowOwner = 4;
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct NativeRect
@@ -109,6 +110,8 @@ internal static class WindowsInterop
     internal static extern bool SetForegroundWindow(nint window);
     [DllImport("user32.dll")]
     internal static extern bool IsWindow(nint window);
+    [DllImport("user32.dll")]
+    internal static extern nint GetWindow(nint window, uint command);
     [DllImport("user32.dll")]
     internal static extern uint GetWindowThreadProcessId(nint window, out uint processId);
     [DllImport("user32.dll", SetLastError = true)]

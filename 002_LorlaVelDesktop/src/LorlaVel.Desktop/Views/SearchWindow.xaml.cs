@@ -39,7 +39,13 @@ public partial class SearchWindow : Window
         {
             Model.SetPreviewActive((bool)e.NewValue);
             UpdatePreviewImage();
+            if (!(bool)e.NewValue) Model.CloseFrequentFold(restoreSelection: false);
         };
+        // A keyboard popup: after a click on one of its buttons, typing goes back to the search box.
+        AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, _) =>
+        {
+            if (IsActive) SearchBox.Focus();
+        }));
         Deactivated += (_, _) => Dispatcher.BeginInvoke(HideUnlessOwnDialog);
         Closed += (_, _) => Model.PropertyChanged -= OnModelChanged;
     }
@@ -101,11 +107,8 @@ public partial class SearchWindow : Window
     private void HideUnlessOwnDialog()
     {
         if (IsActive || !IsVisible || OwnedWindows.Count > 0) return;
-        var foreground = WindowsInterop.GetForegroundWindow();
-        WindowsInterop.GetWindowThreadProcessId(foreground, out var process);
-        var ownMessageBox = process == Environment.ProcessId && !Application.Current.Windows.Cast<Window>()
-            .Any(window => new WindowInteropHelper(window).Handle == foreground);
-        if (!ownMessageBox) Hide();
+        var owner = WindowsInterop.GetWindow(WindowsInterop.GetForegroundWindow(), WindowsInterop.GetWindowOwner);
+        if (owner != new WindowInteropHelper(this).Handle) Hide();
     }
 
     private void OnModelChanged(object? sender, PropertyChangedEventArgs e)
@@ -147,7 +150,8 @@ public partial class SearchWindow : Window
     // The frequent pane unfolds to the left of the card; the window widens for it where the screen allows.
     private void UpdateFrequentPane(bool open)
     {
-        var animate = IsVisible && !Model.ReduceMotion && Model.FrequentEffect != FrequentEffects.None;
+        var animate = IsVisible && !Model.ReduceMotion && Model.FrequentEffect != FrequentEffects.None
+            && SystemParameters.ClientAreaAnimation && !SystemParameters.HighContrast;
         if (!animate) hinge.Stop();
         if (!open)
         {
@@ -175,7 +179,7 @@ public partial class SearchWindow : Window
     private void Folded()
     {
         FrequentPane.Visibility = Visibility.Collapsed;
-        if (widened > 0 && IsVisible)
+        if (widened > 0)
             WindowPlacement.SetBounds(this, new Rect(Left + widened, Top, ActualWidth - widened, ActualHeight));
         widened = 0;
     }
@@ -200,7 +204,7 @@ public partial class SearchWindow : Window
             case Key.Up or Key.Down:
                 e.Handled = true;
                 var offset = e.Key == Key.Up ? -1 : 1;
-                if (model.IsFrequentFoldOpen && model.SelectionFromFrequent) model.MoveFrequentSelection(offset);
+                if (model.IsFrequentFoldOpen) model.MoveFrequentSelection(offset);
                 else model.MoveSelection(offset);
                 break;
             case Key.Escape:
