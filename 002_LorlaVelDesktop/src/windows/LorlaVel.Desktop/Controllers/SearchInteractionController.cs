@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using LorlaVel.Desktop.ViewModels;
 using LorlaVel.Desktop.Services;
@@ -54,8 +55,13 @@ internal sealed class SearchInteractionController
         this.showCopied = showCopied;
     }
 
+    // One action runs at a time; a failed one is reported, not thrown into the dispatcher.
     internal async Task ExecuteAsync(SearchAction action, SearchWindow window)
     {
+        if (isBusy) return;
+        isBusy = true;
+        try
+        {
         switch (action)
         {
             case SearchAction.Copy when search.Selected is { } item:
@@ -89,6 +95,15 @@ internal sealed class SearchInteractionController
             case SearchAction.Details when search.Selected is { History: not null } item:
                 ShowDetails(item, window);
                 break;
+        }
+        }
+        catch (Exception ex) when (OperationError.IsVaultFailure(ex) || ex is ExternalException)
+        {
+            report(ex, "Error");
+        }
+        finally
+        {
+            isBusy = false;
         }
     }
 
