@@ -110,6 +110,8 @@ internal static class WindowsInterop
     internal static extern bool SetForegroundWindow(nint window);
     [DllImport("user32.dll")]
     internal static extern bool IsWindow(nint window);
+    [DllImport("user32.dll", EntryPoint = "GetClassNameW", CharSet = CharSet.Unicode)]
+    internal static extern int GetClassName(nint window, StringBuilder name, int length);
     [DllImport("user32.dll")]
     internal static extern nint GetWindow(nint window, uint command);
     [DllImport("user32.dll")]

@@ -142,6 +142,10 @@ internal static class WindowPlacement
             !Interop.WindowsInterop.GetWindowRect(foreground, out var window)) return false;
         Interop.WindowsInterop.GetWindowThreadProcessId(foreground, out var process);
         if (process == Environment.ProcessId) return false;
+        // The shell's desktop (Progman, or the WorkerW that hosts its icons) spans the monitor but is no app.
+        var windowClass = new System.Text.StringBuilder(16);
+        Interop.WindowsInterop.GetClassName(foreground, windowClass, windowClass.Capacity);
+        if (windowClass.ToString() is "Progman" or "WorkerW") return false;
         var monitor = Interop.WindowsInterop.MonitorFromWindow(
             foreground,
             Interop.WindowsInterop.DefaultToNearest);
