@@ -55,13 +55,13 @@ RETURNING id,is_favorite;
         return result;
     }
     public IReadOnlyList<HistoryItem> Read(){
-        lock(gate){using var db=Open();using var tx=db.BeginTransaction();var evidence=new Dictionary<long,List<long>>();var rich=new Dictionary<long,List<HistoryUse>>();using(var command=db.CreateCommand()){command.Transaction=tx;command.CommandText="SELECT history_item_id,used_utc_ms,last_seen_utc_ms,signal FROM usage_events";using var reader=command.ExecuteReader();while(reader.Read()){var id=reader.GetInt64(0);if(!evidence.TryGetValue(id,out var values))evidence[id]=values=new();values.Add(reader.GetInt64(1));if(!rich.TryGetValue(id,out var uses))rich[id]=uses=new();uses.Add(new(reader.GetInt64(1),reader.GetInt64(2),(UsageSignal)reader.GetInt32(3)));}}
+        lock(gate){using var db=Open();using var tx=db.BeginTransaction();var useTimes=new Dictionary<long,List<long>>();var evidence=new Dictionary<long,List<HistoryUse>>();using(var command=db.CreateCommand()){command.Transaction=tx;command.CommandText="SELECT history_item_id,used_utc_ms,last_seen_utc_ms,signal FROM usage_events";using var reader=command.ExecuteReader();while(reader.Read()){var id=reader.GetInt64(0);if(!useTimes.TryGetValue(id,out var values))useTimes[id]=values=new();values.Add(reader.GetInt64(1));if(!evidence.TryGetValue(id,out var uses))evidence[id]=uses=new();uses.Add(new(reader.GetInt64(1),reader.GetInt64(2),(UsageSignal)reader.GetInt32(3)));}}
         using var c=db.CreateCommand();c.Transaction=tx;c.CommandText="""
 SELECT h.id,h.kind,h.text_value,h.image_path,h.is_favorite,h.last_copied_utc_ms,h.source_app,
        h.last_used_utc_ms,h.source_executable,EXISTS(SELECT 1 FROM ignored_suggestions i WHERE i.content_hash=h.content_hash),
        h.custom_name,CASE WHEN h.ocr_content_hash=h.content_hash THEN h.ocr_text END,hex(h.content_hash)
 FROM history_items h
-""";var items=new List<HistoryItem>();using var r=c.ExecuteReader();while(r.Read()){var id=r.GetInt64(0);var image=r.IsDBNull(3)?null:r.GetString(3);if(image!=null&&!IsValidImageFilename(image))throw new InvalidDataException("Invalid image reference.");var kind=r.GetString(1);var text=r.IsDBNull(2)?null:r.GetString(2);var path=image==null?null:Path.Combine(imagesDirectory,image);var favorite=r.GetBoolean(4);var created=r.GetInt64(5);var times=evidence.GetValueOrDefault(id)??new();var source=r.IsDBNull(6)?null:r.GetString(6);items.Add(new(id,kind,text,path,favorite,created,times,source,r.IsDBNull(7)?null:r.GetInt64(7),rich.GetValueOrDefault(id),r.GetBoolean(9),r.IsDBNull(8)?null:r.GetString(8),r.IsDBNull(10)?null:r.GetString(10),r.IsDBNull(11)?null:r.GetString(11),r.GetString(12)));}
+""";var items=new List<HistoryItem>();using var r=c.ExecuteReader();while(r.Read()){var id=r.GetInt64(0);var image=r.IsDBNull(3)?null:r.GetString(3);if(image!=null&&!IsValidImageFilename(image))throw new InvalidDataException("Invalid image reference.");var kind=r.GetString(1);var text=r.IsDBNull(2)?null:r.GetString(2);var path=image==null?null:Path.Combine(imagesDirectory,image);var favorite=r.GetBoolean(4);var created=r.GetInt64(5);var times=useTimes.GetValueOrDefault(id)??new();var source=r.IsDBNull(6)?null:r.GetString(6);items.Add(new(id,kind,text,path,favorite,created,times,source,r.IsDBNull(7)?null:r.GetInt64(7),evidence.GetValueOrDefault(id),r.GetBoolean(9),r.IsDBNull(8)?null:r.GetString(8),r.IsDBNull(10)?null:r.GetString(10),r.IsDBNull(11)?null:r.GetString(11),r.GetString(12)));}
         tx.Commit();return items;}
     }
     public void Favorite(long id,bool favorite)=>Execute("UPDATE history_items SET is_favorite=$value WHERE id=$id",id,favorite?1:0);
@@ -84,14 +84,14 @@ AND (SELECT COUNT(*) FROM usage_events WHERE history_item_id=$id
     AND used_utc_ms >= $day AND used_utc_ms < $dayEnd) < $dailyLimit;
 """;
             c.Parameters.AddWithValue("$dayEnd",dayEnd);
-            c.Parameters.AddWithValue("$dailyLimit",8);
+            c.Parameters.AddWithValue("$dailyLimit",HistoryHeat.DailySessionLimit);
             c.ExecuteNonQuery();
         }
         c.CommandText="""
 DELETE FROM usage_events WHERE history_item_id=$id AND last_seen_utc_ms < $oldest;
 UPDATE history_items SET last_used_utc_ms=MAX(COALESCE(last_used_utc_ms,$now),$now),
     use_count=use_count+1 WHERE id=$id;
-""";c.Parameters.AddWithValue("$oldest",now-(long)TimeSpan.FromDays(90).TotalMilliseconds);c.ExecuteNonQuery();
+""";c.Parameters.AddWithValue("$oldest",now-(long)TimeSpan.FromDays(HistoryHeat.UsageWindowDays).TotalMilliseconds);c.ExecuteNonQuery();
     }
     public HistoryStorageUsage GetStorageUsage(){
         lock(gate){using var db=Open();using var c=db.CreateCommand();c.CommandText="""
@@ -138,12 +138,12 @@ SELECT u.history_item_id,u.used_utc_ms,u.last_seen_utc_ms,u.signal
 FROM usage_events u JOIN history_items h ON h.id=u.history_item_id WHERE h.is_favorite=0
 """;
             using(var reader=c.ExecuteReader())while(reader.Read()){var id=reader.GetInt64(0);if(!evidence.TryGetValue(id,out var values))evidence[id]=values=new();values.Add(new(reader.GetInt64(1),reader.GetInt64(2),(UsageSignal)reader.GetInt32(3)));}
-            var evictionIds=HistoryRetention.SelectEvictions(rows.Select(item=>new RetentionEntry(item.id,item.copied,item.used,false,evidence.GetValueOrDefault(item.id)??[],item.bytes)).ToArray(),now,bytesToReclaim,underPressure,protectedItems.Keys.ToHashSet(),MaxSourceLength);
+            var evictionIds=HistoryRetention.SelectEvictions(rows.Select(item=>new RetentionEntry(item.id,item.copied,item.used,false,evidence.GetValueOrDefault(item.id)??[],item.bytes)).ToArray(),now,bytesToReclaim,underPressure,protectedItems.Keys.ToHashSet(),HistoryRetention.BatchSize);
             c.CommandText="DELETE FROM history_items WHERE id=$id AND is_favorite=0";
             var idParameter=c.Parameters.Add("$id",SqliteType.Integer);
             foreach(var id in evictionIds){idParameter.Value=id;c.ExecuteNonQuery();}
             c.CommandText="DELETE FROM usage_events WHERE last_seen_utc_ms < $oldest";
-            c.Parameters.AddWithValue("$oldest",now-(long)TimeSpan.FromDays(90).TotalMilliseconds);
+            c.Parameters.AddWithValue("$oldest",now-(long)TimeSpan.FromDays(HistoryHeat.UsageWindowDays).TotalMilliseconds);
             c.ExecuteNonQuery();
             tx.Commit();
             if(evictionIds.Count>0)CleanImages();
@@ -157,12 +157,12 @@ FROM usage_events u JOIN history_items h ON h.id=u.history_item_id WHERE h.is_fa
     public static void Validate(CapturedItem item){if(item.SourceExecutable!=null&&!IsValidExecutableName(item.SourceExecutable))throw new InvalidDataException("Invalid source executable.");if(item.Source!=null&&!IsValidSource(item.Source))throw new InvalidDataException("Invalid capture source.");if(IsValidText(item))return;if(IsValidImage(item))return;throw new InvalidDataException("Unsupported or oversized capture.");}
     private static bool IsValidExecutableName(string executable){if(string.IsNullOrWhiteSpace(executable))return false;if(executable.Length>MaxExecutableNameLength)return false;return Path.GetFileName(executable)==executable;}
     private static bool IsValidSource(string source){if(string.IsNullOrWhiteSpace(source))return false;return source.Length<=MaxSourceLength;}
-    private static bool IsValidText(CapturedItem item) => item.Kind=="text"&&item.Png==null&&!string.IsNullOrWhiteSpace(item.Text)&&Encoding.Unicode.GetByteCount(item.Text)<=2_097_152;
-    private static bool IsValidImage(CapturedItem item) => item.Kind=="image"&&item.Text==null&&item.Png is { Length: > 0 and <=10_485_760 };
+    private static bool IsValidText(CapturedItem item) => item.Kind=="text"&&item.Png==null&&!string.IsNullOrWhiteSpace(item.Text)&&Encoding.Unicode.GetByteCount(item.Text)<=CapturedItem.MaxTextBytes;
+    private static bool IsValidImage(CapturedItem item) => item.Kind=="image"&&item.Text==null&&item.Png is { Length: > 0 and <=CapturedItem.MaxImageBytes };
     public void IgnoreSuggestion(long id)=>Execute("INSERT OR IGNORE INTO ignored_suggestions SELECT content_hash FROM history_items WHERE id=$id",id,0);
     public IDisposable Protect(long id){lock(gate)protectedItems[id]=protectedItems.GetValueOrDefault(id)+1;return new ItemLease(this,id);}
     public void Rename(long id,string? name){var normalized=EntryName.Normalize(name);lock(gate){using var db=Open();using var command=db.CreateCommand();command.CommandText="UPDATE history_items SET custom_name=$name WHERE id=$id";command.Parameters.AddWithValue("$name",(object?)normalized??DBNull.Value);command.Parameters.AddWithValue("$id",id);if(command.ExecuteNonQuery()!=1)throw new IOException("Record no longer exists.");}}
-    public bool SaveOcr(long id,string contentVersion,string text){if(string.IsNullOrWhiteSpace(text)||Encoding.UTF8.GetByteCount(text)>2_097_152)throw new ArgumentException("Invalid OCR text size.");lock(gate){using var db=Open();using var command=db.CreateCommand();command.CommandText="""
+    public bool SaveOcr(long id,string contentVersion,string text){if(string.IsNullOrWhiteSpace(text)||Encoding.UTF8.GetByteCount(text)>CapturedItem.MaxTextBytes)throw new ArgumentException("Invalid OCR text size.");lock(gate){using var db=Open();using var command=db.CreateCommand();command.CommandText="""
 UPDATE history_items SET ocr_text=$text,ocr_content_hash=content_hash
 WHERE id=$id AND kind='image' AND hex(content_hash)=$version
 """;command.Parameters.AddWithValue("$id",id);command.Parameters.AddWithValue("$version",contentVersion);command.Parameters.AddWithValue("$text",text);return command.ExecuteNonQuery()==1;}}

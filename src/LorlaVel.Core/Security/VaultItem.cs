@@ -30,7 +30,7 @@ public sealed class VaultService : IDisposable
         lock (gate)
         {
             if (store.Exists()) throw new VaultStateException("Vault already exists.");
-            byte[] created = RandomNumberGenerator.GetBytes(32);
+            byte[] created = RandomNumberGenerator.GetBytes(VaultCryptography.KeyBytes);
             try
             {
                 store.SaveMetadata(VaultCryptography.WrapKey(password, created), false);
@@ -97,11 +97,11 @@ public sealed class VaultService : IDisposable
             RequireKey(); byte[] json = JsonSerializer.SerializeToUtf8Bytes(item);
             try
             {
-                if (json.Length > 8388608)
+                if (json.Length > VaultLimits.MaxPayloadBytes)
                     throw new InvalidDataException("Private entry exceeds the payload limit.");
-                var sealed_ = VaultCryptography.Encrypt(
+                var sealedData = VaultCryptography.Encrypt(
                     key!, json, "LorlaVel:item:v1:" + item.Id);
-                store.Save(item.Id, sealed_, moveFromHistory); Touch();
+                store.Save(item.Id, sealedData, moveFromHistory); Touch();
             }
             finally { CryptographicOperations.ZeroMemory(json); }
         }
@@ -120,8 +120,8 @@ public sealed class VaultService : IDisposable
     { if (key == null) throw new VaultStateException("Vault locked."); }
     private static void ValidatePassword(string password)
     {
-        if (password.Length < 12 || 
-            password.Length > 1024)
+        if (password.Length < VaultLimits.MinPasswordCharacters || 
+            password.Length > VaultLimits.MaxPasswordCharacters)
             throw new InvalidDataException("Password length.");
     }
     private static bool HasAllFields(VaultItem item)
@@ -129,9 +129,9 @@ public sealed class VaultService : IDisposable
     private static bool IsSavable(VaultItem item) 
         => !string.IsNullOrWhiteSpace(item.Title) &&
            !string.IsNullOrEmpty(item.Value) &&
-           item.Title.Length <= 512 &&
-           item.Value.Length <= 1048576 &&
-           item.Note.Length <= 16384;
+           item.Title.Length <= VaultLimits.MaxTitleCharacters &&
+           item.Value.Length <= VaultLimits.MaxValueCharacters &&
+           item.Note.Length <= VaultLimits.MaxNoteCharacters;
     public void Dispose() => Lock();
 }
 internal sealed record EncryptedVaultItem(string Id, SealedData Payload);
@@ -196,8 +196,8 @@ CREATE TABLE IF NOT EXISTS vault_items(
         {
             if (reader.GetInt32(1) != 1)
                 throw new InvalidDataException("Unsupported vault payload version.");
-            var sealed_ = new SealedData((byte[])reader[2], (byte[])reader[3], (byte[])reader[4]);
-            rows.Add(new(reader.GetString(0), sealed_));
+            var sealedData = new SealedData((byte[])reader[2], (byte[])reader[3], (byte[])reader[4]);
+            rows.Add(new(reader.GetString(0), sealedData));
         }
         return rows;
     }
