@@ -125,14 +125,14 @@ internal static class ClipboardReader
 
         if (hasPng)
         {
-            var bytes = ReadBytes(PngFormat, 10 * 1024 * 1024);
+            var bytes = ReadBytes(PngFormat, CapturedItem.MaxImageBytes);
             return new(ClipboardCaptureStatus.Captured, new("image", Png: bytes,
                 Source: source, SourceExecutable: sourceExecutable));
         }
 
         if (hasUnicode)
         {
-            var text = Encoding.Unicode.GetString(ReadBytes(13, 2 * 1024 * 1024 + UnicodeTerminatorBytes));
+            var text = Encoding.Unicode.GetString(ReadBytes(13, CapturedItem.MaxTextBytes + UnicodeTerminatorBytes));
             var terminator = text.IndexOf('\0');
             if (terminator >= 0)
                 text = text[..terminator];
@@ -219,8 +219,8 @@ internal static class ClipboardReader
                 // Processes that deny module access keep their process name.
             }
             name = name.Trim();
-            if (name.Length > 64)
-                name = name[..64].TrimEnd();
+            if (name.Length > HistoryStore.MaxSourceLength)
+                name = name[..HistoryStore.MaxSourceLength].TrimEnd();
             cachedSourceProcessId = processId;
             cachedSourceProcessName = process.ProcessName;
             cachedSource = name.Length == 0 ? null : name;
@@ -243,10 +243,10 @@ internal static class ClipboardReader
     private static byte[] ReadBytes(uint format, int maximum)
     {
         var handle = WindowsInterop.GetClipboardData(format);
-        var size = WindowsInterop.GlobalSize((nint)handle).ToUInt64();
+        var size = WindowsInterop.GlobalSize(handle).ToUInt64();
         if (handle == IntPtr.Zero || size == 0 || size > (ulong)maximum)
             throw new InvalidDataException("Clipboard size exceeds limit.");
-        var pointer = WindowsInterop.GlobalLock((nint)handle);
+        var pointer = WindowsInterop.GlobalLock(handle);
         if (pointer == IntPtr.Zero)
             throw new Win32Exception();
         try
@@ -257,7 +257,7 @@ internal static class ClipboardReader
         }
         finally
         {
-            WindowsInterop.GlobalUnlock((nint)handle);
+            WindowsInterop.GlobalUnlock(handle);
         }
     }
 
@@ -265,10 +265,10 @@ internal static class ClipboardReader
     {
         var format = WindowsInterop.IsClipboardFormatAvailable(17) ? 17u : 8u;
         var handle = WindowsInterop.GetClipboardData(format);
-        var size = WindowsInterop.GlobalSize((nint)handle).ToUInt64();
+        var size = WindowsInterop.GlobalSize(handle).ToUInt64();
         if (size < BitmapInfoHeaderBytes || size > MaxDibBytes)
             throw new InvalidDataException("Bitmap size exceeds limit.");
-        var pointer = WindowsInterop.GlobalLock((nint)handle);
+        var pointer = WindowsInterop.GlobalLock(handle);
         if (pointer == IntPtr.Zero)
             throw new Win32Exception();
         try
@@ -283,7 +283,7 @@ internal static class ClipboardReader
         }
         finally
         {
-            WindowsInterop.GlobalUnlock((nint)handle);
+            WindowsInterop.GlobalUnlock(handle);
         }
     }
 
@@ -323,7 +323,7 @@ internal static class ClipboardReader
         encoder.Frames.Add(BitmapFrame.Create(image));
         using var stream = new MemoryStream();
         encoder.Save(stream);
-        if (stream.Length > 10 * 1024 * 1024)
+        if (stream.Length > CapturedItem.MaxImageBytes)
             throw new InvalidDataException("Image size exceeds limit.");
         return stream.ToArray();
     }

@@ -54,8 +54,8 @@ internal sealed class SettingsService
     {
         var hotkeyChanged =
             next.HotkeyKey != previous.HotkeyKey ||
-            !(next.HotkeyModifiers == previous.HotkeyModifiers);
-        var startupChanged = !(next.StartWithWindows == previous.StartWithWindows);
+            next.HotkeyModifiers != previous.HotkeyModifiers;
+        var startupChanged = next.StartWithWindows != previous.StartWithWindows;
         try
         {
             if (hotkeyChanged && !registerHotkey(next))

@@ -24,7 +24,7 @@ public partial class PasswordWindow : Window
 
     private async void OnSubmit(object sender, RoutedEventArgs e)
     {
-        if (confirm && (Password.Password.Length < 12 || Password.Password != Confirmation.Password))
+        if (confirm && (Password.Password.Length < LorlaVel.Core.Security.VaultLimits.MinPasswordCharacters || Password.Password != Confirmation.Password))
         { Error.Text = Localization.UiText.Get("PasswordMismatch"); return; }
         if (SubmitAsync is null) { AcceptedPassword = Password.Password; DialogResult = true; return; }
         Submit.IsEnabled = false;
