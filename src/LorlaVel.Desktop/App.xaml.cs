@@ -11,8 +11,8 @@ using LorlaVel.Desktop.Localization;
 namespace LorlaVel.Desktop;
 
 /// <summary>
-/// Ponto de entrada WPF do LorlaVel. Garante a instância única do shell e
-/// monta a sessão do desktop com o histórico, o vault e o monitor de captura.
+/// The WPF entry point of LorlaVel. Keeps the program to a single instance and
+/// assembles the desktop session with the history, the vault and the clipboard watcher.
 /// </summary>
 public partial class App : Application
 {

@@ -47,8 +47,8 @@ public partial class FeedbackWindow : Window
         {
             var window = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             var styles = GetWindowLongPtr(window, -20).ToInt64();
-            // WS_EX_NOACTIVATE(0x08000000)・WS_EX_TOOLWINDOW(0x80)・WS_EX_TRANSPARENT(0x20):
-            // フォーカスを奪わず、タスク切替に表示せず、マウス操作を透過させる。
+            // WS_EX_NOACTIVATE (0x08000000), WS_EX_TOOLWINDOW (0x80), WS_EX_TRANSPARENT (0x20):
+            // takes no focus, stays out of the task switcher and lets mouse input pass through.
             SetWindowLongPtr(window, -20, new IntPtr(
                 styles | 0x08000000 | 0x00000080 | 0x00000020));
         };
