@@ -3,7 +3,6 @@ using LorlaVel.Desktop.Interop;
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Wpf = System.Windows.Application;
 
 namespace LorlaVel.Desktop.Services;
 
@@ -21,13 +20,13 @@ internal sealed class ClipboardOutput(ClipboardWatcher watcher)
             if (permitted != null && !permitted()) throw new OperationCanceledException("Clipboard operation cancelled.");
             var data = new DataObject();
             data.SetData("LorlaVel.Owned", new MemoryStream([1]));
-            if (text != null) data.SetText(text, System.Windows.TextDataFormat.UnicodeText);
+            if (text != null) data.SetText(text, TextDataFormat.UnicodeText);
             else
             {
                 var bytes = File.ReadAllBytes(imagePath!);
                 using var stream = new MemoryStream(bytes);
-                System.Windows.Media.Imaging.BitmapFrame image;
-                try { image = System.Windows.Media.Imaging.BitmapFrame.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad); }
+                BitmapFrame image;
+                try { image = BitmapFrame.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad); }
                 catch (NotSupportedException error) { throw new InvalidDataException("Unsupported clipboard image.", error); }
                 data.SetImage(image);
                 data.SetData("PNG", new MemoryStream(bytes));

@@ -89,7 +89,7 @@ internal sealed class CopyFeedbackAnchorResolver
 
     internal static Point ChoosePosition(Point? textPosition, Rectangle source, Point pointer)
     {
-        // A usable text point supplies only the paintlet's relative offset; the
+        // A usable text point supplies only the feedback's relative offset; the
         // source fill occupies the whole window regardless of where the text is.
         if (textPosition is Point position && source.Contains(position))
         {

@@ -1,12 +1,3 @@
-using System.Security.Principal;
-using System.Windows;
-using System.Windows.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.Messaging;
-using LorlaVel.Desktop;
-using LorlaVel.Desktop.Services;
-
 namespace LorlaVel.Desktop.ViewModels;
 
 internal sealed record SourceChoice(string Key, string Label);
