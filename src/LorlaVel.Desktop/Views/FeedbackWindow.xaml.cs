@@ -229,7 +229,7 @@ public partial class FeedbackWindow : Window
     }
 
     private static void Release(
-        System.Windows.Media.Animation.IAnimatable target,
+        IAnimatable target,
         DependencyProperty property,
         double value)
     {
@@ -267,7 +267,7 @@ public partial class FeedbackWindow : Window
         });
     }
 
-    private static void Pulse(System.Windows.Media.Animation.IAnimatable target, DependencyProperty property)
+    private static void Pulse(IAnimatable target, DependencyProperty property)
     {
         var animation = new DoubleAnimationUsingKeyFrames();
         animation.KeyFrames.Add(new EasingDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.Zero)));
@@ -302,7 +302,7 @@ public partial class FeedbackWindow : Window
         lastDecision = decision;
     }
 
-    private static void Animate(System.Windows.Media.Animation.IAnimatable target, DependencyProperty property,
+    private static void Animate(IAnimatable target, DependencyProperty property,
         double from, double to, int milliseconds, EasingFunctionBase easing)
     {
         easing.EasingMode = EasingMode.EaseOut;
