@@ -98,14 +98,14 @@ UPDATE history_items SET last_used_utc_ms=MAX(COALESCE(last_used_utc_ms,$now),$n
 SELECT h.is_favorite,COALESCE(SUM(COALESCE(length(CAST(h.text_value AS BLOB)),0)+128+
     COALESCE(length(CAST(h.custom_name AS BLOB)),0)+COALESCE(length(CAST(h.ocr_text AS BLOB)),0)),0)
 FROM history_items h GROUP BY h.is_favorite;
-""";long discardable=0,pinned=0,discardImages=0,pinnedImages=0,vault=0;
+""";long discardable=0,pinned=0,discardableImages=0,pinnedImages=0,vault=0;
             using(var r=c.ExecuteReader())while(r.Read())if(r.GetBoolean(0))pinned+=r.GetInt64(1);else discardable+=r.GetInt64(1);
             c.CommandText="SELECT image_path,is_favorite FROM history_items WHERE image_path IS NOT NULL";
             using(var r=c.ExecuteReader())while(r.Read()){
                 var filename=r.GetString(0);
                 if(!IsValidImageFilename(filename))throw new InvalidDataException("Invalid image reference.");
                 var bytes=FileLength(Path.Combine(imagesDirectory,filename));
-                if(r.GetBoolean(1))pinnedImages+=bytes;else discardImages+=bytes;
+                if(r.GetBoolean(1))pinnedImages+=bytes;else discardableImages+=bytes;
             }
             c.CommandText="SELECT EXISTS(SELECT 1 FROM sqlite_master WHERE type='table' AND name='vault_items')";
             if(Convert.ToInt32(c.ExecuteScalar())!=0){c.CommandText="SELECT COALESCE(SUM(length(ciphertext)+length(nonce)+length(auth_tag)+128),0) FROM vault_items";vault=Convert.ToInt64(c.ExecuteScalar());}
@@ -116,9 +116,9 @@ JOIN history_items h ON h.id=u.history_item_id GROUP BY h.is_favorite
             c.CommandText="PRAGMA page_count";long pages=Convert.ToInt64(c.ExecuteScalar());
             c.CommandText="PRAGMA freelist_count";long free=Convert.ToInt64(c.ExecuteScalar());
             c.CommandText="PRAGMA page_size";long pageSize=Convert.ToInt64(c.ExecuteScalar());
-            var freeBytes=Math.Max(0,pages-free)*pageSize;var total=Math.Max(1L,discardable+pinned+vault);
-            long freeForDiscardable=(long)(freeBytes*(discardable/(double)total));long freeForPinned=(long)(freeBytes*(pinned/(double)total));long freeForVault=(long)(freeBytes*(vault/(double)total));
-            return new(freeForDiscardable+discardImages,freeForPinned+pinnedImages,Math.Max(vault,freeForVault));}
+            var usedBytes=Math.Max(0,pages-free)*pageSize;var total=Math.Max(1L,discardable+pinned+vault);
+            long discardableShare=(long)(usedBytes*(discardable/(double)total));long pinnedShare=(long)(usedBytes*(pinned/(double)total));long vaultShare=(long)(usedBytes*(vault/(double)total));
+            return new(discardableShare+discardableImages,pinnedShare+pinnedImages,Math.Max(vault,vaultShare));}
     }
     private static long FileLength(string path){var file=new FileInfo(path);return file.Exists?file.Length:0;}
     public long EstimateNewContentBytes(CapturedItem capture){Validate(capture);byte[]data=capture.Kind=="text"?Encoding.UTF8.GetBytes(capture.Text!):capture.Png!,hash=SHA256.HashData(Encoding.UTF8.GetBytes(capture.Kind).Concat(data).ToArray());lock(gate){using var db=Open();using var c=db.CreateCommand();c.CommandText="SELECT EXISTS(SELECT 1 FROM history_items WHERE content_hash=$hash)";c.Parameters.AddWithValue("$hash",hash);return Convert.ToInt32(c.ExecuteScalar())==0?data.Length+128L:0;}}
