@@ -140,10 +140,10 @@ internal sealed class SearchInteractionController
                 return;
             }
         }
-        uint clipboardOwner;
+        uint copiedSequence;
         try
         {
-            clipboardOwner = await writeClipboard(text, imagePath, sensitive, () =>
+            copiedSequence = await writeClipboard(text, imagePath, sensitive, () =>
                 window.IsVisible
                 && search.Selected?.Id == item.Id
                 && search.QueryRevision == queryRevision
@@ -156,11 +156,11 @@ internal sealed class SearchInteractionController
         {
             return;
         }
-        // Start the cleanup timer only for the exact clipboard owner just
+        // Start the cleanup timer only for the exact clipboard sequence just
         // written.
         if (sensitive)
         {
-            privateClipboard.Schedule(clipboardOwner, getSettings().ClearPrivateClipboard);
+            privateClipboard.Schedule(copiedSequence, getSettings().ClearPrivateClipboard);
             if (!vault.IsUnlocked || vaultController.SessionLocked)
             {
                 await privateClipboard.ClearAsync();
