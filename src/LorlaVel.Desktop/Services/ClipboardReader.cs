@@ -278,8 +278,8 @@ internal static class ClipboardReader
             long height = Math.Abs((long)Marshal.ReadInt32(pointer, 8));
             if (!IsSupportedDibHeader(headerSize, size, width, height))
                 throw new InvalidDataException("Bitmap dimensions exceed limit.");
-            var version = headerSize >= 56 ? Marshal.ReadInt32(pointer, 52) : 0;
-            return version != 0;
+            var alphaMask = headerSize >= 56 ? Marshal.ReadInt32(pointer, 52) : 0;
+            return alphaMask != 0;
         }
         finally
         {
