@@ -79,7 +79,7 @@ internal Task CompleteQueryAsync() {
     }
 
     private async Task LoadAsync(bool reloadSnapshots) {
-        var local = new { search = Query.Trim(), type = TypeFilter, source = SourceFilter };
+        var criteria = new { search = Query.Trim(), type = TypeFilter, source = SourceFilter };
         var version = ++refreshVersion;
         var vaultBefore = vaultVersion;
         var selectedBefore = Selected?.Id;
@@ -102,7 +102,7 @@ internal Task CompleteQueryAsync() {
                 }
                 privateItems = cachePrivate;
             }
-            var rows = await Task.Run(() => BuildRows(items, privateItems, local.search).Where(row => MatchesFilters(row, local.type, local.source)).ToList());
+            var rows = await Task.Run(() => BuildRows(items, privateItems, criteria.search).Where(row => MatchesFilters(row, criteria.type, criteria.source)).ToList());
             var matchingIds = rows.Select(row => row.Id).ToHashSet();
             var frequent = await Task.Run(() => BuildFrequentRows(items).Where(row => matchingIds.Contains(row.Id)).ToList());
             if (version != refreshVersion || vaultBefore != vaultVersion || queryRevisionBefore != QueryRevision) return;
@@ -110,7 +110,7 @@ internal Task CompleteQueryAsync() {
             var preferred = restoreQueryId ?? (selectionVersion == selectionBefore ? selectedBefore : Selected?.Id);
             Results = rows;
             FrequentResults = frequent;
-            Selected = FindSelection(rows, frequent, preferred) ?? DefaultSelection(rows, local.search);
+            Selected = FindSelection(rows, frequent, preferred) ?? DefaultSelection(rows, criteria.search);
             if (restoreQueryId is not null && Selected?.Id == restoreQueryId && (beforeQueryRepresentation == ContentRepresentation.Original || HasOcrText)) ActiveRepresentation = beforeQueryRepresentation;
             restoreQueryId = null;
             IsVaultUnlocked = vault.IsUnlocked;
