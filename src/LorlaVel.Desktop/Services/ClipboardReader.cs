@@ -115,13 +115,13 @@ internal static class ClipboardReader
         if (!hasPng && !hasUnicode && !hasBitmap)
             return new(ClipboardCaptureStatus.Skipped);
 
-        WindowsInterop.GetWindowThreadProcessId(WindowsInterop.GetClipboardOwner(), out var owner);
-        if (!TryGetSourceExclusion(owner, foregroundProcessId, exclusions, out var excluded))
+        WindowsInterop.GetWindowThreadProcessId(WindowsInterop.GetClipboardOwner(), out var ownerProcessId);
+        if (!TryGetSourceExclusion(ownerProcessId, foregroundProcessId, exclusions, out var excluded))
             return new(ClipboardCaptureStatus.SourceUnavailable);
         if (excluded)
             return new(ClipboardCaptureStatus.Skipped);
-        source = DescribeSource(owner != 0 ? owner : foregroundProcessId);
-        sourceExecutable = DescribeSourceExecutable(owner != 0 ? owner : foregroundProcessId);
+        source = DescribeSource(ownerProcessId != 0 ? ownerProcessId : foregroundProcessId);
+        sourceExecutable = DescribeSourceExecutable(ownerProcessId != 0 ? ownerProcessId : foregroundProcessId);
 
         if (hasPng)
         {
