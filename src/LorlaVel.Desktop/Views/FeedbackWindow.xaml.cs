@@ -326,11 +326,11 @@ public partial class FeedbackWindow : Window
     private bool IsPointerOverCard()
     {
         if (!IsVisible || PresentationSource.FromVisual(this) is null) return false;
-        var p = pointer();
+        var position = pointer();
         var origin = CardLayer.PointToScreen(new Point(0, 0));
         var bounds = new Rect(origin, CardLayer.PointToScreen(
             new Point(CardLayer.ActualWidth, CardLayer.ActualHeight)));
-        return bounds.Contains(new Point(p.X, p.Y));
+        return bounds.Contains(new Point(position.X, position.Y));
     }
 
     private void FadeOut()
