@@ -1,25 +1,25 @@
 using System.Windows.Threading;
 using LorlaVel.Desktop.Localization;
-using Forms = System.Windows.Forms;
+using WinForms = System.Windows.Forms;
 
 namespace LorlaVel.Desktop.Controllers;
 
 // The notification-area icon: double-click opens the search window; the menu opens, pauses or exits.
 internal sealed class TrayController : IDisposable
 {
-    private readonly Forms.NotifyIcon icon;
-    private readonly Forms.ContextMenuStrip menu = new();
-    private readonly Forms.ToolStripMenuItem pause;
+    private readonly WinForms.NotifyIcon icon;
+    private readonly WinForms.ContextMenuStrip menu = new();
+    private readonly WinForms.ToolStripMenuItem pause;
 
     internal TrayController(Dispatcher dispatcher, Action show, Action exit, Action settings, Action togglePause)
     {
         EventHandler Run(Action action) => (_, _) => dispatcher.BeginInvoke(action);
-        pause = new Forms.ToolStripMenuItem(UiText.Get("PauseRecording"), null, Run(togglePause));
+        pause = new WinForms.ToolStripMenuItem(UiText.Get("PauseRecording"), null, Run(togglePause));
         menu.Items.Add(UiText.Get("Open"), null, Run(show));
         menu.Items.Add(UiText.Get("Settings"), null, Run(settings));
         menu.Items.Add(pause);
         menu.Items.Add(UiText.Get("Exit"), null, Run(exit));
-        icon = new Forms.NotifyIcon
+        icon = new WinForms.NotifyIcon
         {
             Icon = System.Drawing.SystemIcons.Application,
             Text = "LorlaVel",
@@ -35,7 +35,7 @@ internal sealed class TrayController : IDisposable
         icon.Text = paused ? "LorlaVel · " + UiText.Get("Paused") : "LorlaVel";
     }
 
-    internal void Notify(string message) => icon.ShowBalloonTip(5000, "LorlaVel", message, Forms.ToolTipIcon.Info);
+    internal void Notify(string message) => icon.ShowBalloonTip(5000, "LorlaVel", message, WinForms.ToolTipIcon.Info);
 
     public void Dispose()
     {
