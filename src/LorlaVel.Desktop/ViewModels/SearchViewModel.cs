@@ -198,7 +198,7 @@ internal Task CompleteQueryAsync() {
     }
 
     public bool ReduceMotion => getSettings?.Invoke().ReduceMotion ?? false;
-    public string FrequentEffect => getSettings?.Invoke().FrequentEffect ?? "fold";
+    public string FrequentEffect => getSettings?.Invoke().FrequentEffect ?? FrequentEffects.Fold;
     public SearchResult? ListSelection {
         get => SelectionFromFrequent || Selected is null ? null : Results.FirstOrDefault(row => row.Id == Selected.Id);
         set {

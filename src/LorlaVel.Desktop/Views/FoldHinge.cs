@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
+using LorlaVel.Core.Settings;
 
 namespace LorlaVel.Desktop.Views;
 
@@ -40,7 +41,7 @@ internal sealed class FoldHinge : Animatable
     private double height;
     private int request;
     private bool isOpening;
-    private string effect = "fold";
+    private string effect = FrequentEffects.Fold;
 
     internal FoldHinge(
         FrameworkElement sheet,
@@ -77,7 +78,7 @@ internal sealed class FoldHinge : Animatable
     internal double Angle => rotation.Angle;
     internal double Progress => (double)GetValue(ProgressProperty);
 
-    internal void Open(Action atRest, string style = "fold")
+    internal void Open(Action atRest, string style = FrequentEffects.Fold)
     {
         if (!IsTurning)
         {
@@ -152,17 +153,17 @@ internal sealed class FoldHinge : Animatable
         double start = Progress;
         int duration = target == 0
             ? CloseMilliseconds
-            : effect == "accordion" ? 440 : effect == "lift" ? 300 : OpenMilliseconds;
+            : effect == FrequentEffects.Accordion ? 440 : effect == FrequentEffects.Lift ? 300 : OpenMilliseconds;
         TimeSpan physical = TimeSpan.FromMilliseconds(Math.Max(1, duration * Math.Abs(target - start)));
         DoubleAnimationUsingKeyFrames animation = new() { Duration = physical };
         animation.KeyFrames.Add(new LinearDoubleKeyFrame(start, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-        if (effect == "accordion" && target == 1 && start < .12)
+        if (effect == FrequentEffects.Accordion && target == 1 && start < .12)
             animation.KeyFrames.Add(new SplineDoubleKeyFrame(
                 .12,
                 KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(physical.TotalMilliseconds * 130 / 440)),
                 new KeySpline(.2, 0, .4, 1)
             ));
-        else if (effect == "accordion" && target == 0 && start > .12)
+        else if (effect == FrequentEffects.Accordion && target == 0 && start > .12)
             animation.KeyFrames.Add(new SplineDoubleKeyFrame(
                 .12,
                 KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(physical.TotalMilliseconds * 310 / 440)),
@@ -191,12 +192,12 @@ internal sealed class FoldHinge : Animatable
         if (!IsTurning)
             return;
         double foldedness = 1 - Progress;
-        rotation.Angle = (effect == "lift" ? -25 : FoldedAngle) * foldedness;
-        translation.OffsetX = effect == "lift" ? 16 * foldedness : 0;
-        translation.OffsetZ = effect == "lift" ? -8 * foldedness : 0;
+        rotation.Angle = (effect == FrequentEffects.Lift ? -25 : FoldedAngle) * foldedness;
+        translation.OffsetX = effect == FrequentEffects.Lift ? 16 * foldedness : 0;
+        translation.OffsetZ = effect == FrequentEffects.Lift ? -8 * foldedness : 0;
         // The hidden sheet grows from the divider; the rear panel is clipped away.
         viewport.Clip = new RectangleGeometry(new Rect(width * foldedness, 0, width * Progress, height));
-        shade.Opacity = Math.Sin(Math.PI * Progress) * (effect == "lift" ? .12 : .22);
+        shade.Opacity = Math.Sin(Math.PI * Progress) * (effect == FrequentEffects.Lift ? .12 : .22);
         highlight.Opacity = 0;
     }
 
