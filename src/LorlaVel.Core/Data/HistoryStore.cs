@@ -37,8 +37,8 @@ PRAGMA user_version=1;";command.ExecuteNonQuery();transaction.Commit();version=1
         Validate(capture);
         HistoryItem result;
         lock(gate){
-        byte[]data=capture.Kind=="text"?Encoding.UTF8.GetBytes(capture.Text!):capture.Png!,hash=SHA256.HashData(Encoding.UTF8.GetBytes(capture.Kind).Concat(data).ToArray());string? image=null;
-        if(capture.Kind=="image"){image=Convert.ToHexString(hash)+".png";var final=Path.Combine(imagesDirectory,image);if(!File.Exists(final)){File.WriteAllBytes(final+".tmp",data);File.Move(final+".tmp",final,true);}}
+        byte[]data=capture.Kind==CapturedItem.TextKind?Encoding.UTF8.GetBytes(capture.Text!):capture.Png!,hash=SHA256.HashData(Encoding.UTF8.GetBytes(capture.Kind).Concat(data).ToArray());string? image=null;
+        if(capture.Kind==CapturedItem.ImageKind){image=Convert.ToHexString(hash)+".png";var final=Path.Combine(imagesDirectory,image);if(!File.Exists(final)){File.WriteAllBytes(final+".tmp",data);File.Move(final+".tmp",final,true);}}
         using var db=Open();using var tx=db.BeginTransaction();using var c=db.CreateCommand();c.Transaction=tx;c.CommandText="""
 INSERT INTO history_items(kind,text_value,image_path,content_hash,created_utc_ms,last_copied_utc_ms,source_app,source_executable)
 VALUES($kind,$text,$image,$hash,$now,$now,$source,$executable)
@@ -121,7 +121,7 @@ JOIN history_items h ON h.id=u.history_item_id GROUP BY h.is_favorite
             return new(discardableShare+discardableImages,pinnedShare+pinnedImages,Math.Max(vault,vaultShare));}
     }
     private static long FileLength(string path){var file=new FileInfo(path);return file.Exists?file.Length:0;}
-    public long EstimateNewContentBytes(CapturedItem capture){Validate(capture);byte[]data=capture.Kind=="text"?Encoding.UTF8.GetBytes(capture.Text!):capture.Png!,hash=SHA256.HashData(Encoding.UTF8.GetBytes(capture.Kind).Concat(data).ToArray());lock(gate){using var db=Open();using var c=db.CreateCommand();c.CommandText="SELECT EXISTS(SELECT 1 FROM history_items WHERE content_hash=$hash)";c.Parameters.AddWithValue("$hash",hash);return Convert.ToInt32(c.ExecuteScalar())==0?data.Length+128L:0;}}
+    public long EstimateNewContentBytes(CapturedItem capture){Validate(capture);byte[]data=capture.Kind==CapturedItem.TextKind?Encoding.UTF8.GetBytes(capture.Text!):capture.Png!,hash=SHA256.HashData(Encoding.UTF8.GetBytes(capture.Kind).Concat(data).ToArray());lock(gate){using var db=Open();using var c=db.CreateCommand();c.CommandText="SELECT EXISTS(SELECT 1 FROM history_items WHERE content_hash=$hash)";c.Parameters.AddWithValue("$hash",hash);return Convert.ToInt32(c.ExecuteScalar())==0?data.Length+128L:0;}}
     public int PruneBatch(long now,long bytesToReclaim,bool underPressure){
         lock(gate){using var db=Open();using var tx=db.BeginTransaction();using var c=db.CreateCommand();c.Transaction=tx;
             c.CommandText="""
@@ -157,8 +157,8 @@ FROM usage_events u JOIN history_items h ON h.id=u.history_item_id WHERE h.is_fa
     public static void Validate(CapturedItem item){if(item.SourceExecutable!=null&&!IsValidExecutableName(item.SourceExecutable))throw new InvalidDataException("Invalid source executable.");if(item.Source!=null&&!IsValidSource(item.Source))throw new InvalidDataException("Invalid capture source.");if(IsValidText(item))return;if(IsValidImage(item))return;throw new InvalidDataException("Unsupported or oversized capture.");}
     private static bool IsValidExecutableName(string executable){if(string.IsNullOrWhiteSpace(executable))return false;if(executable.Length>MaxExecutableNameLength)return false;return Path.GetFileName(executable)==executable;}
     private static bool IsValidSource(string source){if(string.IsNullOrWhiteSpace(source))return false;return source.Length<=MaxSourceLength;}
-    private static bool IsValidText(CapturedItem item) => item.Kind=="text"&&item.Png==null&&!string.IsNullOrWhiteSpace(item.Text)&&Encoding.Unicode.GetByteCount(item.Text)<=CapturedItem.MaxTextBytes;
-    private static bool IsValidImage(CapturedItem item) => item.Kind=="image"&&item.Text==null&&item.Png is { Length: > 0 and <=CapturedItem.MaxImageBytes };
+    private static bool IsValidText(CapturedItem item) => item.Kind==CapturedItem.TextKind&&item.Png==null&&!string.IsNullOrWhiteSpace(item.Text)&&Encoding.Unicode.GetByteCount(item.Text)<=CapturedItem.MaxTextBytes;
+    private static bool IsValidImage(CapturedItem item) => item.Kind==CapturedItem.ImageKind&&item.Text==null&&item.Png is { Length: > 0 and <=CapturedItem.MaxImageBytes };
     public void IgnoreSuggestion(long id)=>Execute("INSERT OR IGNORE INTO ignored_suggestions SELECT content_hash FROM history_items WHERE id=$id",id,0);
     public IDisposable Protect(long id){lock(gate)protectedItems[id]=protectedItems.GetValueOrDefault(id)+1;return new ItemLease(this,id);}
     public void Rename(long id,string? name){var normalized=EntryName.Normalize(name);lock(gate){using var db=Open();using var command=db.CreateCommand();command.CommandText="UPDATE history_items SET custom_name=$name WHERE id=$id";command.Parameters.AddWithValue("$name",(object?)normalized??DBNull.Value);command.Parameters.AddWithValue("$id",id);if(command.ExecuteNonQuery()!=1)throw new IOException("Record no longer exists.");}}

@@ -29,7 +29,7 @@ public static class HistoryOrder
     {
         var match = MatchRank(item.Text ?? ImageSearchKeyword, query);
         match = Math.Max(match, Math.Max(MatchRank(item.CustomName ?? "", query), MatchRank(item.OcrText ?? "", query)));
-        if (item.Kind == "image" && imageLabel is not null)
+        if (item.Kind == CapturedItem.ImageKind && imageLabel is not null)
             match = Math.Max(match, MatchRank(imageLabel, query));
         if (!string.IsNullOrWhiteSpace(query) &&
             item.Source is not null &&

@@ -1,4 +1,5 @@
 using System.Windows;
+using LorlaVel.Core.Models;
 using LorlaVel.Core.Security;
 using LorlaVel.Desktop.Services;
 using LorlaVel.Desktop.ViewModels;
@@ -97,7 +98,7 @@ internal sealed class VaultController
 
     internal async Task MoveAsync(SearchResult entry)
     {
-        if (entry.History is not { Kind: "text", Text: { } text } history || !await EnsureUnlockedAsync()) return;
+        if (entry.History is not { Kind: CapturedItem.TextKind, Text: { } text } history || !await EnsureUnlockedAsync()) return;
         await EditAsync(new VaultItem(Guid.NewGuid().ToString("N"), entry.Title, text, "", []), history.Id);
     }
 

@@ -90,7 +90,7 @@ internal static class ClipboardReader
             var image = System.Windows.Clipboard.GetImage();
             return image is null
                 ? new(ClipboardCaptureStatus.Skipped)
-                : new(ClipboardCaptureStatus.Captured, new("image", Png: EncodeBitmap(image, bitmapHasAlpha),
+                : new(ClipboardCaptureStatus.Captured, new(CapturedItem.ImageKind, Png: EncodeBitmap(image, bitmapHasAlpha),
                     Source: source, SourceExecutable: sourceExecutable));
         }
 
@@ -126,7 +126,7 @@ internal static class ClipboardReader
         if (hasPng)
         {
             var bytes = ReadBytes(PngFormat, CapturedItem.MaxImageBytes);
-            return new(ClipboardCaptureStatus.Captured, new("image", Png: bytes,
+            return new(ClipboardCaptureStatus.Captured, new(CapturedItem.ImageKind, Png: bytes,
                 Source: source, SourceExecutable: sourceExecutable));
         }
 
@@ -138,7 +138,7 @@ internal static class ClipboardReader
                 text = text[..terminator];
             return string.IsNullOrWhiteSpace(text)
                 ? new(ClipboardCaptureStatus.Skipped)
-                : new(ClipboardCaptureStatus.Captured, new("text", text, Source: source,
+                : new(ClipboardCaptureStatus.Captured, new(CapturedItem.TextKind, text, Source: source,
                     SourceExecutable: sourceExecutable));
         }
 

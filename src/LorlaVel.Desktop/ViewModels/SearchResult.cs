@@ -37,7 +37,7 @@ internal sealed record SearchResult(HistoryItem? History, VaultItem? Private = n
         {
             if (Private is not null) return Private.Title;
             if (History?.CustomName is { } custom) return custom;
-            if (History?.Kind == "image") return Localization.UiText.Get("ImageKind");
+            if (History?.Kind == CapturedItem.ImageKind) return Localization.UiText.Get("ImageKind");
             using var reader = new StringReader(History?.Text ?? "");
             string? line;
             while ((line = reader.ReadLine()) is not null)
@@ -71,8 +71,8 @@ internal sealed record SearchResult(HistoryItem? History, VaultItem? Private = n
                 .Count();
             if (days > 0)
                 return source + MetadataSeparator + string.Format(Localization.UiText.Get("RecentUses"), days);
-            var kind = History.Kind == "image" ? "ImageKind" : "TextKind";
-            if (IsLink && History.Kind != "image") kind = "LinkKind";
+            var kind = History.Kind == CapturedItem.ImageKind ? "ImageKind" : "TextKind";
+            if (IsLink && History.Kind != CapturedItem.ImageKind) kind = "LinkKind";
             return source + MetadataSeparator + Localization.UiText.Get(kind);
         }
     }
@@ -104,11 +104,11 @@ internal sealed record SearchResult(HistoryItem? History, VaultItem? Private = n
     public string SourceLabel => IsPrivate ? Localization.UiText.Get("Protected") : History?.Source ?? PreviewTitle;
 
     public string PreviewTitle => Localization.UiText.Get(
-        IsPrivate ? "Protected" : History?.Kind == "image" ? "ImageKind" : IsLink ? "LinkKind" : "TextKind");
+        IsPrivate ? "Protected" : History?.Kind == CapturedItem.ImageKind ? "ImageKind" : IsLink ? "LinkKind" : "TextKind");
     public string Mark => History?.Mark ?? "";
 
     public string Icon => IsPrivate ? "\uE72E" :
-                          History?.Kind == "image" ? "\uEB9F" :
+                          History?.Kind == CapturedItem.ImageKind ? "\uEB9F" :
                           IsLink ? "\uE71B" :
                           IsCode ? "\uE943" : "\uE8A5";
 }

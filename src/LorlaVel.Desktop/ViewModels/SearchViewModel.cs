@@ -179,7 +179,7 @@ internal Task CompleteQueryAsync() {
     public string SearchPlaceholder => Localization.UiText.Get(IsVaultUnlocked ? "PopupSearchPrivate" : "PopupSearch");
     public bool CanTake => Selected is not null && (!IsLoading || Results.Count > 0);
     public bool CanFavorite => CanTake && Selected?.History is not null;
-    public bool CanMovePrivate => CanTake && Selected?.History?.Kind == "text";
+    public bool CanMovePrivate => CanTake && Selected?.History?.Kind == CapturedItem.TextKind;
 
     public string ResultsHeading => Localization.UiText.Get(HasQuery ? "SearchResults" : "GroupRecent");
     [ObservableProperty]
@@ -343,10 +343,10 @@ internal Task CompleteQueryAsync() {
         var typeMatch = type switch {
             EntryTypeFilter.All => true,
             EntryTypeFilter.Private => row.IsPrivate,
-            EntryTypeFilter.Image => row.History?.Kind == "image",
+            EntryTypeFilter.Image => row.History?.Kind == CapturedItem.ImageKind,
             EntryTypeFilter.Code => row.IsCode,
             EntryTypeFilter.Link => row.IsLink,
-            EntryTypeFilter.Text => row.History?.Kind == "text" && !row.IsCode && !row.IsLink,
+            EntryTypeFilter.Text => row.History?.Kind == CapturedItem.TextKind && !row.IsCode && !row.IsLink,
             _ => false
         };
         if (!typeMatch) return false;
@@ -501,7 +501,7 @@ internal Task CompleteQueryAsync() {
         if (HasOcrText) ActiveRepresentation = ContentRepresentation.ExtractedText;
     }
     internal int OcrVersion => Volatile.Read(ref ocrRequest);
-    public bool IsImageSelected => Selected?.History is { Kind: "image" } item && item.ImagePath is not null;
+    public bool IsImageSelected => Selected?.History is { Kind: CapturedItem.ImageKind } item && item.ImagePath is not null;
     public bool CanRecognizeImage => previewActive && CanTake && IsImageSelected && !IsRecognizing;
     public bool HasOcrText => OcrText.Length > 0;
     public bool CanCopyOcrText => previewActive && CanTake && IsImageSelected && Selected?.Id == ocrSourceId && HasOcrText && !IsRecognizing;
@@ -523,7 +523,7 @@ internal Task CompleteQueryAsync() {
 
     [RelayCommand(CanExecute = nameof(CanRecognizeImage), IncludeCancelCommand = true)]
     private async Task RecognizeImageAsync(CancellationToken cancellationToken) {
-        if (Selected?.History is not { Kind: "image", ImagePath: { } path, ContentVersion: { } version } item) return;
+        if (Selected?.History is not { Kind: CapturedItem.ImageKind, ImagePath: { } path, ContentVersion: { } version } item) return;
         var request = Interlocked.Increment(ref ocrRequest);
         ocrSourceId = Selected.Id;
         ocrContentVersion = version;
