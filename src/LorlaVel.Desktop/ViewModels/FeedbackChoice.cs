@@ -1,3 +1,4 @@
+using LorlaVel.Core.Settings;
 using LorlaVel.Desktop.Localization;
 
 namespace LorlaVel.Desktop.ViewModels;
@@ -11,11 +12,11 @@ public sealed record FeedbackChoice(string Key, string Name, string Description)
 
     internal static int GetDurationMilliseconds(string style) => style switch
     {
-        "micro" => 240,
-        "slide" => 300,
-        "stack" => 360,
-        "hanger" => 400,
-        "none" => 0,
+        FeedbackStyles.Micro => 240,
+        FeedbackStyles.Slide => 300,
+        FeedbackStyles.Stack => 360,
+        FeedbackStyles.Hanger => 400,
+        FeedbackStyles.None => 0,
         _ => throw new ArgumentOutOfRangeException(nameof(style))
     };
 }

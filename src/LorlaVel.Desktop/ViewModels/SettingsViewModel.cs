@@ -87,16 +87,16 @@ internal sealed partial class SettingsViewModel : ObservableObject
             .DistinctBy(item => item, StringComparer.OrdinalIgnoreCase));
     }
     public IReadOnlyList<LanguageChoice> Languages => UiLanguages.Choices
-        .Select(choice => choice.Code == "system" ? choice with { Name = UiText.Get("System") } : choice)
+        .Select(choice => choice.Code == LanguageCodes.System ? choice with { Name = UiText.Get("System") } : choice)
         .ToList();
     public IReadOnlyList<FeedbackChoice> FeedbackChoices => FeedbackStyles.Supported
         .Select(key => {
             var name = key switch {
-                "micro" => "Micro",
-                "slide" => "Slide",
-                "stack" => "Stack",
-                "hanger" => "Hanger",
-                "none" => "None",
+                FeedbackStyles.Micro => "Micro",
+                FeedbackStyles.Slide => "Slide",
+                FeedbackStyles.Stack => "Stack",
+                FeedbackStyles.Hanger => "Hanger",
+                FeedbackStyles.None => "None",
                 _ => throw new InvalidOperationException("Missing feedback display name."),
             };
             return new FeedbackChoice(key, UiText.Get(name), UiText.Get(name + "Desc"));

@@ -87,9 +87,9 @@ public partial class FeedbackWindow : Window
             + (count > 1 ? " × " + count : "");
         closeTimer.Stop();
         var style = settings.ReduceMotion || !SystemParameters.ClientAreaAnimation
-            ? "none" : settings.FeedbackStyle;
+            ? FeedbackStyles.None : settings.FeedbackStyle;
         ObserveDecision(ResolveDecision(settings, SystemParameters.ClientAreaAnimation));
-        staticFeedback = style == "none";
+        staticFeedback = style == FeedbackStyles.None;
         int duration;
         if (count > 1 && style == shownStyle && IsCardResting())
             duration = Acknowledge();
@@ -109,7 +109,7 @@ public partial class FeedbackWindow : Window
 
     private int Acknowledge()
     {
-        if (shownStyle is not ("stack" or "hanger"))
+        if (shownStyle is not (FeedbackStyles.Stack or FeedbackStyles.Hanger))
         {
             FeedbackContent.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             Width = Math.Max(Width, CompactWidth());
@@ -126,7 +126,7 @@ public partial class FeedbackWindow : Window
     {
         Message.Text = UiText.Get("Copied");
         StartAnimation(!reduceMotion && SystemParameters.ClientAreaAnimation
-            && !SystemParameters.HighContrast ? style : "none");
+            && !SystemParameters.HighContrast ? style : FeedbackStyles.None);
         Stage.Width = Width - 28;
         Stage.Height = Height - 28;
     }
@@ -137,29 +137,29 @@ public partial class FeedbackWindow : Window
     private int StartAnimation(string style)
     {
         var duration = FeedbackChoice.GetDurationMilliseconds(style);
-        var layered = style is "stack" or "hanger";
+        var layered = style is FeedbackStyles.Stack or FeedbackStyles.Hanger;
         FeedbackContent.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         Width = layered ? 262 : CompactWidth();
-        Height = style switch { "hanger" => 148, _ when layered => 96, _ => 70 };
+        Height = style switch { FeedbackStyles.Hanger => 148, _ when layered => 96, _ => 70 };
         Card.BorderThickness = new Thickness(layered ? 1 : 0);
         CardLayer.Margin = style switch
         {
-            "stack" => new Thickness(StageMargin, 18, 0, 0),
-            "hanger" => new Thickness(0, 56, 12, 10),
+            FeedbackStyles.Stack => new Thickness(StageMargin, 18, 0, 0),
+            FeedbackStyles.Hanger => new Thickness(0, 56, 12, 10),
             _ => new Thickness(0)
         };
         BackCard.Margin = new Thickness(2, 4, 24, 18);
         MiddleCard.Margin = new Thickness(8, 9, 16, 12);
-        HangerDecoration.Visibility = style == "hanger" ? Visibility.Visible : Visibility.Collapsed;
-        BackCard.Visibility = style == "stack" ? Visibility.Visible : Visibility.Collapsed;
+        HangerDecoration.Visibility = style == FeedbackStyles.Hanger ? Visibility.Visible : Visibility.Collapsed;
+        BackCard.Visibility = style == FeedbackStyles.Stack ? Visibility.Visible : Visibility.Collapsed;
         MiddleCard.Visibility = BackCard.Visibility;
         ResetMotion();
-        if (style == "none") return duration;
+        if (style == FeedbackStyles.None) return duration;
         var group = (TransformGroup)CardLayer.RenderTransform;
         var scale = (ScaleTransform)group.Children[0];
         var move = (TranslateTransform)group.Children[1];
         var rotate = (RotateTransform)group.Children[2];
-        if (style == "micro")
+        if (style == FeedbackStyles.Micro)
         {
             Animate(scale, ScaleTransform.ScaleXProperty, .92, 1, duration, new BackEase { Amplitude = .3 });
             Animate(scale, ScaleTransform.ScaleYProperty, .92, 1, duration, new BackEase { Amplitude = .3 });
@@ -167,13 +167,13 @@ public partial class FeedbackWindow : Window
             DrawCheck(80);
             Glow(160);
         }
-        else if (style == "slide")
+        else if (style == FeedbackStyles.Slide)
         {
             Animate(move, TranslateTransform.YProperty, 18, 0, duration, new CubicEase());
             Animate(CardLayer, OpacityProperty, 0, 1, 180, new CubicEase());
             DrawCheck(140);
         }
-        else if (style == "stack")
+        else if (style == FeedbackStyles.Stack)
         {
             Animate(BackCard.RenderTransform, TranslateTransform.XProperty, -22, 0, 260, new CubicEase());
             Animate(MiddleCard.RenderTransform, TranslateTransform.XProperty, -14, 0, 300, new CubicEase());
@@ -182,7 +182,7 @@ public partial class FeedbackWindow : Window
             Animate(CardLayer, OpacityProperty, 0, 1, 140, new CubicEase());
             DrawCheck(220);
         }
-        else if (style == "hanger")
+        else if (style == FeedbackStyles.Hanger)
         {
             var tilt = (RotateTransform)((TransformGroup)Stage.RenderTransform).Children[0];
             var drop = (TranslateTransform)((TransformGroup)Stage.RenderTransform).Children[1];
@@ -286,11 +286,11 @@ public partial class FeedbackWindow : Window
         if (!systemAnimations) return DiagnosticEvent.FeedbackReducedByWindows;
         return settings.FeedbackStyle switch
         {
-            "micro" => DiagnosticEvent.FeedbackMicro,
-            "slide" => DiagnosticEvent.FeedbackSlide,
-            "stack" => DiagnosticEvent.FeedbackStack,
-            "hanger" => DiagnosticEvent.FeedbackHanger,
-            "none" => DiagnosticEvent.FeedbackStatic,
+            FeedbackStyles.Micro => DiagnosticEvent.FeedbackMicro,
+            FeedbackStyles.Slide => DiagnosticEvent.FeedbackSlide,
+            FeedbackStyles.Stack => DiagnosticEvent.FeedbackStack,
+            FeedbackStyles.Hanger => DiagnosticEvent.FeedbackHanger,
+            FeedbackStyles.None => DiagnosticEvent.FeedbackStatic,
             _ => throw new ArgumentOutOfRangeException(nameof(settings))
         };
     }

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using LorlaVel.Core.Settings;
 
 namespace LorlaVel.Desktop.Views;
 
@@ -55,7 +56,7 @@ public sealed class FrequentEffectPreview : Grid
             return;
         Opacity = 1;
         hideTimer.Start();
-        if (!IsVisible || effect == "none" || reduceMotion ||
+        if (!IsVisible || effect == FrequentEffects.None || reduceMotion ||
             !SystemParameters.ClientAreaAnimation || SystemParameters.HighContrast ||
             RenderCapability.Tier >> 16 == 0)
             return;
