@@ -15,7 +15,7 @@ public static class UiText
 
     public static void SetLanguage(string code)
     {
-        var culture = CultureInfo.GetCultureInfo(code == "system" ? UiLanguages.FromCulture(SystemCulture) : code);
+        var culture = CultureInfo.GetCultureInfo(code == LanguageCodes.System ? UiLanguages.FromCulture(SystemCulture) : code);
         CultureInfo.CurrentUICulture = culture;
         CultureInfo.DefaultThreadCurrentUICulture = culture;
         CultureInfo.CurrentCulture = culture;
@@ -36,21 +36,21 @@ public static class UiLanguages
         var name = culture.Name.ToLowerInvariant();
         if (name.StartsWith("zh", StringComparison.Ordinal))
             return name.Contains("hant") || name is "zh-tw" or "zh-hk" or "zh-mo"
-                ? "zh-Hant"
-                : "zh-Hans";
-        return culture.TwoLetterISOLanguageName is "de" or "fr" or "ja" ? culture.TwoLetterISOLanguageName : "en";
+                ? LanguageCodes.TraditionalChinese
+                : LanguageCodes.SimplifiedChinese;
+        return culture.TwoLetterISOLanguageName is LanguageCodes.German or LanguageCodes.French or LanguageCodes.Japanese ? culture.TwoLetterISOLanguageName : LanguageCodes.English;
     }
 
     public static IReadOnlyList<LanguageChoice> Choices { get; } =
         LanguageCodes.Supported.Select(code => new LanguageChoice(code, code switch
         {
-            "system" => "System",
-            "en" => "English",
-            "de" => "Deutsch",
-            "fr" => "Français",
-            "ja" => "日本語",
-            "zh-Hans" => "简体中文",
-            "zh-Hant" => "繁體中文",
+            LanguageCodes.System => "System",
+            LanguageCodes.English => "English",
+            LanguageCodes.German => "Deutsch",
+            LanguageCodes.French => "Français",
+            LanguageCodes.Japanese => "日本語",
+            LanguageCodes.SimplifiedChinese => "简体中文",
+            LanguageCodes.TraditionalChinese => "繁體中文",
             _ => throw new InvalidOperationException("Missing language display name.")
         })).ToArray();
 }
