@@ -56,7 +56,7 @@ internal static class ClipboardReader
         {
             return new(ClipboardCaptureStatus.ContentRejected, HResult: exception.HResult);
         }
-        catch (NotSupportedException exception)
+        catch (Exception exception) when (exception is NotSupportedException or FileFormatException)
         {
             return new(ClipboardCaptureStatus.ContentRejected, HResult: exception.HResult);
         }
@@ -187,6 +187,8 @@ internal static class ClipboardReader
 
     private static string? DescribeSourceExecutable(uint processId)
     {
+        if (processId == 0 || processId == Environment.ProcessId)
+            return null;
         try
         {
             using var process = Process.GetProcessById((int)processId);

@@ -81,6 +81,7 @@ public sealed class HistoryThumbnail : Image
                 image.Freeze();
                 return (image, size);
             }, token);
+            token.ThrowIfCancellationRequested();
             Source = image;
             HasImage = true;
             Description = description;
